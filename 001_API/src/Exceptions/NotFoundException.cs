@@ -1,0 +1,8 @@
+namespace API.Exceptions;
+
+public class NotFoundException : Exception
+{
+    public NotFoundException()
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace API.Models;
+public class DahuaUserRecord
+    {
+        public int Found {get;set;}
+        public List<DahuaUserInfo> UserInfo {get;set;}
+    }

@@ -1,0 +1,7 @@
+namespace API.Models;
+
+public class Hikvision
+{
+    public string? serial_number { get; set; }
+    public string? product_code { get; set; }
+}

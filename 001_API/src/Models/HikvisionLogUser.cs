@@ -1,0 +1,8 @@
+namespace API.Models
+{
+    public class HikvisionLogUser
+    {
+        public HikvisionDevice? Devices { get; set; }
+        public AcsEventCond? AcsEventCond { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace API.Models
+{
+    public class OriginalUserInfoResponse
+    {
+        public UserInfoSearch? UserInfoSearch { get; set; }
+    }
+}
