@@ -3,6 +3,7 @@ using API.Models;
 using API.Utils;
 using API.Services;
 using API.Exceptions;
+using API.Extensions;
 using Microsoft.AspNetCore.Mvc;
 
 using System.Net.Sockets;
@@ -21,13 +22,14 @@ internal class Program
             });
         });
 
-        builder.WebHost.UseUrls("http://localhost:5231", "http://0.0.0.0:5231");
+        builder.WebHost.UseUrls("http://0.0.0.0:5231");
 
         builder.Services.AddControllers();
         builder.Services.AddEndpointsApiExplorer();
         builder.Services.AddSwaggerGen();
 
         var app = builder.Build();
+        app.ConfigureExceptionHandler();
 
         if (app.Environment.IsDevelopment())
         {

@@ -1,6 +1,7 @@
 using TALRANIA.Models;
 using TALRANIA.Services;
 using TALRANIA.Utils;
+using TALRANIA.Extensions;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using System.Runtime.InteropServices;
 
@@ -27,7 +28,7 @@ internal class Program
 
         if (builder.Environment.IsDevelopment())
         {
-            builder.WebHost.UseUrls("http://localhost:5231", "http://0.0.0.0:5231");
+            builder.WebHost.UseUrls("http://0.0.0.0:5231");
         }
 
         builder.WebHost.UseKestrel();
@@ -44,6 +45,7 @@ internal class Program
         builder.Services.AddDistributedMemoryCache();
 
         var app = builder.Build();
+        app.ConfigureExceptionHandler();
 
         if (app.Environment.IsDevelopment())
         {

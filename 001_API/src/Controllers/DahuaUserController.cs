@@ -5,12 +5,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Newtonsoft.Json.Linq;
 using API.Models;
-using API.DB.DAO;
-using static API.Helpers.Dahua.EnrollData;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using API.Helpers.Dahua;
 
 namespace API.Controllers
 {

@@ -352,6 +352,7 @@ namespace TALRANIA.Controllers
                     break;
             }
 
+            userService.DeleteUserCache(addr);
             CloseNet(RCodeIdx);
             return Ok(GeneralResponse.Ok(null));
         }
@@ -380,6 +381,7 @@ namespace TALRANIA.Controllers
                 }
             }
 
+            userService.DeleteUserCache(addr);
             CloseNet(RCodeIdx);
             return Ok(GeneralResponse.Ok(null));
         }
@@ -442,6 +444,7 @@ namespace TALRANIA.Controllers
             if (photoBytes.Length > 0)
                 compatibilityService.SetEnrollPhoto(RCodeIdx, useStringId, req.Pin, photoBytes, photoBytes.Length);
 
+            userService.DeleteUserCache(addr);
             CloseNet(RCodeIdx);
             return Ok(GeneralResponse.Ok(null));
         }
@@ -465,6 +468,7 @@ namespace TALRANIA.Controllers
                 return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
             }
 
+            userService.DeleteUserCache(addr);
             CloseNet(RCodeIdx);
             return Ok(GeneralResponse.Ok(null));
         }
@@ -542,6 +546,7 @@ namespace TALRANIA.Controllers
             }
 
             _logger.LogInformation("[UpdateVeinData] SELESAI pin={Pin}, {Count} slot tersimpan", req.Pin, successCount);
+            userService.DeleteUserCache(addr);
             CloseNet(RCodeIdx);
             return Ok(GeneralResponse.Ok(null));
         }

@@ -49,3 +49,31 @@ public class UpdateUserVeinRequest {
     [JsonPropertyName("data")]
     public string[] Data { get; set; } = Array.Empty<string>();
 }
+
+public class UpdateUserRequest {
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+    [JsonPropertyName("is_admin")]
+    public bool IsAdmin { get; set; } = false;
+}
+
+public class UpdateUserPasswordRequest {
+    [JsonPropertyName("pin")]
+    public string Pin { get; set; } = string.Empty;
+    [JsonPropertyName("data")]
+    public string Data { get; set; } = string.Empty;
+}
+
+public class UpdateUserFaceRequest {
+    [JsonPropertyName("pin")]
+    public string Pin { get; set; } = string.Empty;
+    [JsonPropertyName("data")]
+    public string Data { get; set; } = string.Empty;
+}
+
+public class UpdateUserCardRequest {
+    [JsonPropertyName("pin")]
+    public string Pin { get; set; } = string.Empty;
+    [JsonPropertyName("data")]
+    public string Data { get; set; } = string.Empty;
+}

@@ -65,8 +65,7 @@ public class UserService
 
         if (user == null)
         {
-            // An empty user with a null Id means not found; IsUserExists relies on this.
-            return new UserWithBackups();
+            throw new NotFoundException();
         }
 
         return user;
@@ -119,7 +118,9 @@ public class UserService
 
     public void AddUserCache(string addr, UserWithBackups user)
     {
-        var users = GetUserCache(addr) ?? new List<UserWithBackups>();
+        // With no cached list there is nothing to add to: the next read loads the whole device.
+        var users = GetUserCache(addr);
+        if (users == null) return;
         // Drops any entry with the same trimmed ID first, so the cache holds one entry per ID.
         users.RemoveAll(existingUser => existingUser.Id?.Trim() == user.Id?.Trim());
         users.Add(user);

@@ -1,0 +1,6 @@
+namespace API.Models;
+
+public class CreateUserRequest : UpdateUserRequest
+{
+    public string? userId { get; set; }
+}

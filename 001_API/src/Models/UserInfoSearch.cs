@@ -1,0 +1,6 @@
+namespace API.Models;
+
+public class UserInfoSearch
+{
+    public List<UserInfo>? UserInfo { get; set; }
+}
