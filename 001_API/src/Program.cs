@@ -18,7 +18,7 @@ internal class Program
         {
             options.AddPolicy("_cors", policy =>
             {
-                policy.WithOrigins("*");
+                policy.WithOrigins("*").AllowAnyHeader().AllowAnyMethod();
             });
         });
 

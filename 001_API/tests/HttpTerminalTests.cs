@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using API.Models;
 using API.Utils;
@@ -47,6 +48,19 @@ public class HikvisionTests(Terminals terminals)
     }
 
     [Fact]
+    public async Task GetAll_ListsTheUsersBeyondTheFirstPage()
+    {
+        using var terminal = new HttpClient { BaseAddress = new Uri("http://127.0.0.2") };
+        terminal.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{Terminals.User}:{Terminals.Password}")));
+        var ids = Enumerable.Range(0, 1001).Select(i => $"p{i}").ToArray();
+        foreach (var id in ids)
+            await terminal.PostAsJsonAsync("ISAPI/AccessControl/UserInfo/Record", new { UserInfo = new { employeeNo = id } });
+        var listed = await ListedUsers(terminals.Client());
+        await terminal.PutAsJsonAsync("ISAPI/AccessControl/UserInfo/Delete", new { UserInfoDelCond = new { EmployeeNoList = ids.Select(id => new { employeeNo = id }) } });
+        Assert.Contains("|p1000 ", listed);
+    }
+
+    [Fact]
     public async Task GetLogs_AnswersTheEventsInTheTimeRange()
     {
         var condition = new { searchID = "1", searchResultPosition = 0, maxResults = 10, major = 5, minor = 75, startTime = "2026-12-01T00:00:00+07:00", endTime = "2026-12-01T23:59:59+07:00" };
@@ -87,10 +101,14 @@ public class DahuaTests(Terminals terminals)
         var client = terminals.Client();
         var added = await Text(client.PostAsJsonAsync(Users + "/add", new { net_address = Login, Username = Terminals.User, Terminals.Password, Name = "Ayu", userId = "7", DefaultPassword = "1234" }));
         var recNo = added.Split('=')[1].Trim();
-        Assert.Contains($"].RecNo={recNo}\r\n", await Text(client.PostAsJsonAsync(Users + "/get-all", Device)));
+        var listed = await Text(client.PostAsJsonAsync(Users + "/get-all", Device));
+        Assert.Contains($"].RecNo={recNo}\r\n", listed);
+        var cardNo = listed.Split("\r\n").Single(line => line.Contains(".CardNo="));
 
         await client.PostAsJsonAsync($"{Users}/update?pin={recNo}", new { net_address = Login, Username = Terminals.User, Terminals.Password, Name = "Ayu S" });
-        Assert.Contains(".CardName=Ayu S\r\n", await Text(client.PostAsJsonAsync(Users + "/get-all", Device)));
+        var updated = await Text(client.PostAsJsonAsync(Users + "/get-all", Device));
+        Assert.Contains(".CardName=Ayu S\r\n", updated);
+        Assert.Contains(cardNo + "\r\n", updated);
 
         Assert.Equal("OK\r\n", await Text(client.PostAsJsonAsync(Users + "/delete", new { Devices = Device, Recno = int.Parse(recNo) })));
         var gone = await client.PostAsJsonAsync($"{Users}/update?pin={recNo}", new { net_address = Login, Username = Terminals.User, Terminals.Password, Name = "X" });

@@ -16,7 +16,7 @@ internal class Program
         {
             options.AddPolicy("_cors", policy =>
             {
-                policy.WithOrigins("*");
+                policy.WithOrigins("*").AllowAnyHeader().AllowAnyMethod();
             });
         });
 
@@ -52,6 +52,9 @@ internal class Program
             app.UseSwagger();
             app.UseSwaggerUI();
         }
+
+        // Aktifkan CORS sebelum MapControllers
+        app.UseCors("_cors");
 
         SemaphoreSlim _semaphore = new(1, 1);
 
@@ -119,8 +122,6 @@ internal class Program
         });
 
 
-        // Aktifkan CORS sebelum MapControllers
-        app.UseCors("_cors");
         app.UseAuthorization();
 
 

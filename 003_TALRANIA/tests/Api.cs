@@ -5,15 +5,20 @@ namespace TALRANIA.Tests;
 
 /// <summary>
 /// 003_TALRANIA as its Program.cs joins it, on the tests' own terminals (test-terminals.json):
-/// 5005 text IDs, 5006 and 5007 numeric IDs (5007 has no logs and no test writes to it), password 0.
+/// 5005 text IDs, 5006 and 5007 numeric IDs (5007 has no logs and no test writes to it), password 0;
+/// GET /all-usb reads UsbFilePath.
 /// </summary>
 public sealed class Api : IDisposable
 {
+    public static readonly string UsbFilePath = Path.Combine(AppContext.BaseDirectory, "plu001.dat");
     private readonly WebApplicationFactory<Program> factory = new();
 
     [ModuleInitializer]
-    internal static void UseTestTerminals() => Environment.SetEnvironmentVariable(
-        "FKATTEND_TERMINALS", Path.Combine(AppContext.BaseDirectory, "test-terminals.json"));
+    internal static void UseTestTerminals()
+    {
+        Environment.SetEnvironmentVariable("FKATTEND_TERMINALS", Path.Combine(AppContext.BaseDirectory, "test-terminals.json"));
+        Environment.SetEnvironmentVariable("UsbFilePath", UsbFilePath);
+    }
 
     public HttpClient Terminal(int port, string password = "0")
     {

@@ -27,6 +27,18 @@ public class DeviceTests(Api api)
         Assert.Equal(expected, (await api.Terminal(port, password).GetAsync("api/v1/revo/users")).StatusCode);
 
     [Fact]
+    public async Task Cors_PreflightForTheDeviceHeadersIsAllowed()
+    {
+        var preflight = new HttpRequestMessage(HttpMethod.Options, "api/v1/revo/users");
+        preflight.Headers.Add("Origin", "http://example.test");
+        preflight.Headers.Add("Access-Control-Request-Method", "GET");
+        preflight.Headers.Add("Access-Control-Request-Headers", "x-dorrilix-ip,x-dorrilix-password");
+        var response = await api.CreateClient().SendAsync(preflight);
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.Equal(["x-dorrilix-ip,x-dorrilix-password"], response.Headers.GetValues("Access-Control-Allow-Headers"));
+    }
+
+    [Fact]
     public async Task UnhandledError_IsAnsweredAsJson500()
     {
         var response = await api.Terminal(5005, "not-a-number").GetAsync("api/v1/revo/users");

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.Caching.Memory;
+using TALRANIA.Services;
 
 namespace TALRANIA.Tests;
 
@@ -59,8 +61,20 @@ public class UserTests(Api api)
         var c = api.Terminal(5006);
         var refused = await c.PostAsJsonAsync(Users + "/add", new { pin = "N-1", name = "Bad", default_data_id = 11, default_data = "77001" });
         Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await c.PutAsJsonAsync(Users + "/update/password", new { pin = "N-1", data = "1" })).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await c.PutAsJsonAsync(Users + "/update/fingerprint", new { pin = "N-1", data = new[] { "AQID" } })).StatusCode);
         await c.PostAsJsonAsync(Users + "/add", new { pin = "300", name = "Nur", default_data_id = 11, default_data = "77001" });
         Assert.Equal("77001", (await Data(c, "300/card")).GetProperty("data").GetString());
+    }
+
+    [Fact]
+    public void StringIdSupport_AFailedQueryIsNotCached()
+    {
+        var service = new UserMachineCompatibilityService(new MemoryCache(new MemoryCacheOptions()));
+        Assert.False(service.IsStringIdSupported(0, "127.0.0.1:5005"));
+        int handle = FKAttendDLL.FK_ConnectNet(1, "127.0.0.1", 5005, 5000, 0, 0, 1261);
+        Assert.True(service.IsStringIdSupported(handle, "127.0.0.1:5005"));
+        FKAttendDLL.FK_DisConnect(handle);
     }
 
     [Fact]
@@ -130,13 +144,11 @@ public class UserTests(Api api)
     }
 
     [Fact]
-    public async Task AllUsb_ReadsTheFixedPath()
+    public async Task AllUsb_ReadsTheConfiguredPath()
     {
-        // On this machine the fixed Windows path is a plain file name in the working directory.
-        const string fixedPath = @"C:\Users\ExampleUser\Downloads\plu001.dat";
         var c = api.Terminal(5005);
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/all-usb")).StatusCode);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "usb-export.json"), fixedPath);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "usb-export.json"), Api.UsbFilePath);
         try
         {
             var users = (await c.GetFromJsonAsync<JsonElement>("/all-usb")).GetProperty("users");
@@ -144,7 +156,7 @@ public class UserTests(Api api)
         }
         finally
         {
-            File.Delete(fixedPath);
+            File.Delete(Api.UsbFilePath);
         }
     }
 }

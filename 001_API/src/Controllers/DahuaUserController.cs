@@ -81,9 +81,8 @@ namespace API.Controllers
         {
             try
             {   
-                int cardNo = RandomNumberGenerator.GetInt32(10000, 100000);
                 string ip = req.NetAddress.Ip();
-                string requestURL = $"http://{ip}/cgi-bin/recordUpdater.cgi?action=update&name=AccessControlCard&RecNo={Escape(pin)}&CardName={Escape(req.Name)}&CardNo={cardNo}&CardStatus=0&Password={Escape(req.DefaultPassword)}";
+                string requestURL = $"http://{ip}/cgi-bin/recordUpdater.cgi?action=update&name=AccessControlCard&RecNo={Escape(pin)}&CardName={Escape(req.Name)}&CardStatus=0&Password={Escape(req.DefaultPassword)}";
                 using (WebClient client = new WebClient())
                 {
                     client.Credentials = new NetworkCredential(req.Username, req.Password);

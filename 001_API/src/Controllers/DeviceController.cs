@@ -39,7 +39,7 @@ public class DeviceController : ControllerBase
 
         return Ok(new GeneralResponse()
         {
-            Success = true,
+            Success = nCommHandleIndex >= 1,
             Data = new ConnectResponse
             {
                 AdaptorIndex = nCommHandleIndex
@@ -91,7 +91,7 @@ public class DeviceController : ControllerBase
         try
         {
             string url = $"http://{req.Ip}";
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
 
             webClient.Credentials = new NetworkCredential(req.Username, req.Password);
             byte[] responseStr1 = webClient.DownloadData(url + "/cgi-bin/magicBox.cgi?action=getDeviceType");
@@ -130,16 +130,16 @@ public class DeviceController : ControllerBase
         string backup_number = "";
         string product_code = "";
 
-        FKAttendDLL.nCommHandleIndex = FKAttendDLL.FK_ConnectNet(1, requestData.ip, requestData.port, 5000, 0, 0, 1261);
+        int nCommHandleIndex = FKAttendDLL.FK_ConnectNet(1, requestData.ip, requestData.port, 5000, 0, 0, 1261);
 
-        long iResultCode = FKAttendDLL.FK_EnableDevice(FKAttendDLL.nCommHandleIndex, 0);
+        long iResultCode = FKAttendDLL.FK_EnableDevice(nCommHandleIndex, 0);
         if (iResultCode == FKAttendDLL.RUN_SUCCESS)
         {
-            FuncGetProductData(1, ref serial_number);
-            FuncGetProductData(2, ref backup_number);
-            FuncGetProductData(3, ref product_code);
+            FuncGetProductData(nCommHandleIndex, 1, ref serial_number);
+            FuncGetProductData(nCommHandleIndex, 2, ref backup_number);
+            FuncGetProductData(nCommHandleIndex, 3, ref product_code);
 
-            iResultCode = FKAttendDLL.FK_EnableDevice(FKAttendDLL.nCommHandleIndex, 1);
+            iResultCode = FKAttendDLL.FK_EnableDevice(nCommHandleIndex, 1);
 
             device = new Device
             {
@@ -151,6 +151,7 @@ public class DeviceController : ControllerBase
             };
 
         }
+        CONN.CloseNet(nCommHandleIndex);
         return Ok(device);
     }
 
@@ -163,6 +164,7 @@ public class DeviceController : ControllerBase
 
         if (iResultCode != FKAttendDLL.RUN_SUCCESS)
         {
+            CONN.CloseNet(nCommHandleIndex);
             return Problem(FKAttendDLL.ReturnResultPrint(iResultCode));
         }
 
@@ -181,7 +183,7 @@ public class DeviceController : ControllerBase
             {
                 UserLogs.Add(new UserLogs
                 {
-                    Id = Convert.ToInt32(strBuffer.Trim()),
+                    Id = int.TryParse(strBuffer.Trim(), out int id) ? id : null,
                     Verify = FKAttendDLL.GetStringVerifyMode(idwVerifyMode),
                     InOut = GeneralUtils.GetIOmodeToString(idwInOutMode),
                     Datetime = clock_time,
@@ -193,6 +195,7 @@ public class DeviceController : ControllerBase
             }
             else
             {
+                CONN.CloseNet(nCommHandleIndex);
                 return Problem(FKAttendDLL.ReturnResultPrint(iResultCode));
             }
         }
@@ -202,13 +205,13 @@ public class DeviceController : ControllerBase
         return Ok(GeneralResponse.Ok(UserLogs));
     }
 
-    private long FuncGetProductData(long anIndex, ref string astrItem)
+    private long FuncGetProductData(int nCommHandleIndex, long anIndex, ref string astrItem)
     {
         long lResult;
         string strTemp;
 
         strTemp = new string(' ', 256);
-        lResult = FKAttendDLL.FK_GetProductData(FKAttendDLL.nCommHandleIndex, (int)anIndex, ref strTemp);
+        lResult = FKAttendDLL.FK_GetProductData(nCommHandleIndex, (int)anIndex, ref strTemp);
         if (lResult != FKAttendDLL.RUN_SUCCESS)
         {
             return lResult;

@@ -25,36 +25,40 @@ public class HikvisionUserController : ControllerBase
 
                 webClient.Credentials = new NetworkCredential(req.Username, req.Password);
 
-                var requestBody = new
+                OriginalUserInfoResponse? responses;
+                do
                 {
-                    UserInfoSearchCond = new
+                    var requestBody = new
                     {
-                        EmployeeNoList = " ",
-                        maxResults = 1000,
-                        searchResultPosition = 0,
-                    }
-                };
-
-                string json = JsonSerializer.Serialize(requestBody);
-
-                webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                string responseString = webClient.UploadString(url, "POST", json);
-
-                OriginalUserInfoResponse? responses = JsonSerializer.Deserialize<OriginalUserInfoResponse>(responseString);
-
-
-                foreach (var response in responses?.UserInfoSearch?.UserInfo)
-                {
-                    string user = response.LocalUIRight == true ? "Manager" : "User";
-
-                    UserWithBackups userWithBackups = new UserWithBackups
-                    {
-                        Id = response.EmployeeNo,
-                        Name = response.Name,
-                        PrivilageName = user
+                        UserInfoSearchCond = new
+                        {
+                            EmployeeNoList = " ",
+                            maxResults = 1000,
+                            searchResultPosition = responseUsers.Count,
+                        }
                     };
-                    responseUsers.Add(userWithBackups);
-                }
+
+                    string json = JsonSerializer.Serialize(requestBody);
+
+                    webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    string responseString = webClient.UploadString(url, "POST", json);
+
+                    responses = JsonSerializer.Deserialize<OriginalUserInfoResponse>(responseString);
+
+
+                    foreach (var response in responses?.UserInfoSearch?.UserInfo ?? [])
+                    {
+                        string user = response.LocalUIRight == true ? "Manager" : "User";
+
+                        UserWithBackups userWithBackups = new UserWithBackups
+                        {
+                            Id = response.EmployeeNo,
+                            Name = response.Name,
+                            PrivilageName = user
+                        };
+                        responseUsers.Add(userWithBackups);
+                    }
+                } while (responses?.UserInfoSearch?.ResponseStatusStrg == "MORE");
             }
 
             UserList userList = new UserList

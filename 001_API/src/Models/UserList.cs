@@ -12,7 +12,7 @@ public class UserList
 
 public class User
 {
-    public int Id { get; set; }
+    public string Id { get; set; } = string.Empty;
     public string? Name { get; set; }
     public int? PrivilageId { get; set; }
     public string? PrivilageName { get; set; }

@@ -54,7 +54,7 @@ public class UserService
 
       resUser.Add(new User
       {
-        Id = Convert.ToInt32(userId),
+        Id = userId,
         Name = userName,
         PrivilageId = privilege,
         PrivilageName = privilegeName,
@@ -70,7 +70,7 @@ public class UserService
     }
 
     //Map User with backups
-    Dictionary<int, bool> userWithBackupDic = new Dictionary<int, bool>();
+    Dictionary<string, bool> userWithBackupDic = new Dictionary<string, bool>();
     foreach (User user in resUser)
     {
       bool exists = userWithBackupDic.TryGetValue(user.Id, out bool _exists);

@@ -14,7 +14,7 @@ public class Token
 
         foreach (var line in lines)
         {
-            var parts = line.Split('=');
+            var parts = line.Split('=', 2);
             if (parts.Length == 2)
             {
                 var key = parts[0].Trim();
@@ -26,7 +26,7 @@ public class Token
         var jsonOutput = "{\n";
         foreach (var kvp in keyValues)
         {
-            jsonOutput += $"  \"{kvp.Key}\": \"{kvp.Value}\",\n";
+            jsonOutput += $"  {JsonConvert.ToString(kvp.Key)}: {JsonConvert.ToString(kvp.Value)},\n";
         }
 
         jsonOutput = jsonOutput.TrimEnd(',', '\n') + "\n}";

@@ -81,7 +81,7 @@ namespace TALRANIA.Controllers
                 var existing = userService.GetUserByPin(adaptorIdx, addr, pin);
                 return existing?.PrivilegeId is > 0 ? existing.PrivilegeId.Value : 0;
             }
-            catch
+            catch (NotFoundException)
             {
                 return 0;
             }
@@ -120,12 +120,12 @@ namespace TALRANIA.Controllers
         }
 
         [HttpGet("/all-usb")]
-        public IActionResult GetAllUsb()
+        public IActionResult GetAllUsb([FromServices] IConfiguration configuration)
         {
             HttpContext ctx = this.HttpContext;
             int adaptorIdx = (ctx.Items["comIdx"] as int?) ?? 0;
             List<UserWithBackups> users = new List<UserWithBackups>();
-            int returnCode = FKAttendDLL.FK_USBReadAllEnrollDataFromFile(adaptorIdx, @"C:\Users\ExampleUser\Downloads\plu001.dat");
+            int returnCode = FKAttendDLL.FK_USBReadAllEnrollDataFromFile(adaptorIdx, configuration["UsbFilePath"] ?? @"C:\Users\ExampleUser\Downloads\plu001.dat");
             if (returnCode != 1)
             {
                 return NotFound();
@@ -166,7 +166,6 @@ namespace TALRANIA.Controllers
                     BackupNumber = currentBackupNumber,
                     BackupData = tmpBackupData
                 });
-                if (enrollNumber.Contains("10 ")) break;
             }
 
             var existingUsers = new Dictionary<string, bool>();
@@ -351,6 +350,10 @@ namespace TALRANIA.Controllers
                 case (int)ReturnValue.RUN_SUCCESS:
                     break;
             }
+            if (returnCode != (int)ReturnValue.RUN_SUCCESS)
+            {
+                return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
+            }
 
             userService.DeleteUserCache(addr);
             CloseNet(RCodeIdx);
@@ -378,6 +381,10 @@ namespace TALRANIA.Controllers
                         break;
                     case (int)ReturnValue.RUN_SUCCESS:
                         break;
+                }
+                if (returnCode != (int)ReturnValue.RUN_SUCCESS)
+                {
+                    return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
                 }
             }
 

@@ -31,11 +31,11 @@ public class UserMachineCompatibilityService
 
         var result = FKAttendDLL.FK_GetIsSupportStringID(adaptorIdx);
         // Any result of 1 or more counts as support; zero and negative codes are treated as no
-        // support and are cached too.
+        // support. A negative code is a failed query: it is not cached, so the next call asks again.
         var resultBool = result >= 1;
         var cacheOption = new MemoryCacheEntryOptions()
             .SetAbsoluteExpiration(TimeSpan.FromMinutes(30));
-        _cache.Set(cacheKey, resultBool, cacheOption);
+        if (result >= 0) _cache.Set(cacheKey, resultBool, cacheOption);
         return resultBool;
     }
 
