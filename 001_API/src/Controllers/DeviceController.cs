@@ -52,11 +52,11 @@ public class DeviceController : ControllerBase
     {
         try
         {
-            string xml = $"http://{req.Ip}/ISAPI/System/deviceInfo";
+            string url = $"http://{req.Ip}/ISAPI/System/deviceInfo";
             using (WebClient webClient = new WebClient())
             {
                 webClient.Credentials = new NetworkCredential(req.Username, req.Password);
-                byte[] responseBytes = webClient.DownloadData(xml);
+                byte[] responseBytes = webClient.DownloadData(url);
                 string responseString = Encoding.UTF8.GetString(responseBytes);
                 XDocument xmlDoc = XDocument.Parse(responseString);
 
@@ -94,11 +94,11 @@ public class DeviceController : ControllerBase
             using WebClient webClient = new WebClient();
 
             webClient.Credentials = new NetworkCredential(req.Username, req.Password);
-            byte[] responseStr1 = webClient.DownloadData(url + "/cgi-bin/magicBox.cgi?action=getDeviceType");
-            byte[] responseStr2 = webClient.DownloadData(url + "/cgi-bin/magicBox.cgi?action=getSerialNo");
+            byte[] deviceTypeBytes = webClient.DownloadData(url + "/cgi-bin/magicBox.cgi?action=getDeviceType");
+            byte[] serialNoBytes = webClient.DownloadData(url + "/cgi-bin/magicBox.cgi?action=getSerialNo");
 
-            string parsedSerialNo = ParsePlainTextResponse(Encoding.UTF8.GetString(responseStr2));
-            string parsedDeviceType = ParsePlainTextResponse(Encoding.UTF8.GetString(responseStr1));
+            string parsedSerialNo = ParsePlainTextResponse(Encoding.UTF8.GetString(serialNoBytes));
+            string parsedDeviceType = ParsePlainTextResponse(Encoding.UTF8.GetString(deviceTypeBytes));
             Dahua deviceInfo = new Dahua
             {
                 serial_number = parsedSerialNo,
@@ -123,7 +123,7 @@ public class DeviceController : ControllerBase
 
 
     [HttpPost("verify")]
-    public IActionResult ProcessData([FromBody] ConnectRequest requestData)
+    public IActionResult GetDeviceInfo([FromBody] ConnectRequest requestData)
     {
         Device device = new Device();
         string serial_number = "";
@@ -205,13 +205,13 @@ public class DeviceController : ControllerBase
         return Ok(GeneralResponse.Ok(UserLogs));
     }
 
-    private long FuncGetProductData(int nCommHandleIndex, long anIndex, ref string astrItem)
+    private long FuncGetProductData(int nCommHandleIndex, int anIndex, ref string astrItem)
     {
         long lResult;
         string strTemp;
 
         strTemp = new string(' ', 256);
-        lResult = FKAttendDLL.FK_GetProductData(nCommHandleIndex, (int)anIndex, ref strTemp);
+        lResult = FKAttendDLL.FK_GetProductData(nCommHandleIndex, anIndex, ref strTemp);
         if (lResult != FKAttendDLL.RUN_SUCCESS)
         {
             return lResult;

@@ -25,7 +25,7 @@ public class HikvisionUserController : ControllerBase
 
                 webClient.Credentials = new NetworkCredential(req.Username, req.Password);
 
-                OriginalUserInfoResponse? responses;
+                OriginalUserInfoResponse? searchResponse;
                 do
                 {
                     var requestBody = new
@@ -43,22 +43,22 @@ public class HikvisionUserController : ControllerBase
                     webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
                     string responseString = webClient.UploadString(url, "POST", json);
 
-                    responses = JsonSerializer.Deserialize<OriginalUserInfoResponse>(responseString);
+                    searchResponse = JsonSerializer.Deserialize<OriginalUserInfoResponse>(responseString);
 
 
-                    foreach (var response in responses?.UserInfoSearch?.UserInfo ?? [])
+                    foreach (var userInfo in searchResponse?.UserInfoSearch?.UserInfo ?? [])
                     {
-                        string user = response.LocalUIRight == true ? "Manager" : "User";
+                        string privilegeName = userInfo.LocalUIRight == true ? "Manager" : "User";
 
                         UserWithBackups userWithBackups = new UserWithBackups
                         {
-                            Id = response.EmployeeNo,
-                            Name = response.Name,
-                            PrivilageName = user
+                            Id = userInfo.EmployeeNo,
+                            Name = userInfo.Name,
+                            PrivilageName = privilegeName
                         };
                         responseUsers.Add(userWithBackups);
                     }
-                } while (responses?.UserInfoSearch?.ResponseStatusStrg == "MORE");
+                } while (searchResponse?.UserInfoSearch?.ResponseStatusStrg == "MORE");
             }
 
             UserList userList = new UserList
@@ -82,8 +82,6 @@ public class HikvisionUserController : ControllerBase
         try
         {
             string host = req.NetAddress.Ip();
-            var responseUserLists = new List<UserList>();
-            var responseUsers = new List<UserWithBackups>();
 
             using (WebClient webClient = new WebClient())
             {
@@ -112,7 +110,7 @@ public class HikvisionUserController : ControllerBase
                 string json = JsonSerializer.Serialize(requestBody);
 
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                string responseString = webClient.UploadString(url, "POST", json);
+                webClient.UploadString(url, "POST", json);
             }
 
             return Ok("Successfully added user");
@@ -172,12 +170,11 @@ public class HikvisionUserController : ControllerBase
                 string url = $"http://{req.Devices.Ip}/ISAPI/AccessControl/UserInfo/Delete?format=json";
                 webClient.Credentials = new NetworkCredential(req.Devices.Username, req.Devices.Password);
 
-                List<EmployeeNoListItem> use = req.UserInfoDelCond.EmployeeNoList;
                 var requestBody = new HikvisionDeleteUser
                 {
                     UserInfoDelCond = new UserInfoDelCond
                     {
-                        EmployeeNoList = use,
+                        EmployeeNoList = req.UserInfoDelCond.EmployeeNoList,
                     }
 
                 };
@@ -185,7 +182,7 @@ public class HikvisionUserController : ControllerBase
                 string json = JsonSerializer.Serialize(requestBody);
 
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                string responseString = webClient.UploadString(url, "PUT", json);
+                webClient.UploadString(url, "PUT", json);
             }
 
             return Ok("Successfully delete user");

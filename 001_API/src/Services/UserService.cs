@@ -14,7 +14,7 @@ public class UserService
     UserWithBackups result = new UserWithBackups();
 
     int res = FK_ReadAllUserID(adaptorIdx);
-    if (res != 1)
+    if (res != RUN_SUCCESS)
     {
       throw new Exception("failed to read all user");
     }
@@ -23,19 +23,19 @@ public class UserService
     int backupNumber = 0, privilege = 0;
     string userName;
     string userId;
-    int holiDay = 0;
+    int enableFlag = 0;
     List<User> resUser = new List<User>();
-    bool userFounded = false;
+    bool userFound = false;
 
 
     while (true)
     {
       userName = new String(' ', 256);
       userId = new String(' ', 32);
-      res = FK_GetAllUserID_StringID(adaptorIdx, ref userId, ref backupNumber, ref privilege, ref holiDay);
-      if (res != 1)
+      res = FK_GetAllUserID_StringID(adaptorIdx, ref userId, ref backupNumber, ref privilege, ref enableFlag);
+      if (res != RUN_SUCCESS)
       {
-        if (res == -7)
+        if (res == RUN_END)
         {
           break;
         }
@@ -61,10 +61,10 @@ public class UserService
         BackupNumber = backupNumber
       });
 
-      userFounded = true;
+      userFound = true;
     }
 
-    if (!userFounded)
+    if (!userFound)
     {
       throw new NotFoundException();
     }
@@ -91,7 +91,7 @@ public class UserService
 
       UserWithBackups usr = new UserWithBackups
       {
-        Id = user.Id.ToString(),
+        Id = user.Id,
         Name = user.Name,
         PrivilageId = user.PrivilageId,
         PrivilageName = user.PrivilageName,
@@ -110,7 +110,7 @@ public class UserService
   {
     try
     {
-      UserWithBackups user = GetUserByPin(adaptorIdx, pin);
+      GetUserByPin(adaptorIdx, pin);
       return true;
     }
     catch (NotFoundException)

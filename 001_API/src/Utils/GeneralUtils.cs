@@ -39,17 +39,17 @@ public class GeneralUtils
         {
             parts.Add(doorMode switch
             {
-                1 => "Close Door",
-                2 => "Hand Open",
-                3 => "Prog Open",
-                4 => "Prog Close",
-                5 => "Illegal Open",
-                6 => "Illegal Close",
-                7 => "Cover Open",
-                8 => "Cover Close",
-                9 => "Open door",
-                10 => "Open Door as Threat",
-                13 => "Fire Open",
+                (int)FK_DOORMODE.FK_CLOSEDOOR => "Close Door",
+                (int)FK_DOORMODE.FK_HANDOPEN => "Hand Open",
+                (int)FK_DOORMODE.FK_PROGOPEN => "Prog Open",
+                (int)FK_DOORMODE.FK_PROGCLOSE => "Prog Close",
+                (int)FK_DOORMODE.FK_IALLEGALOPEN => "Illegal Open",
+                (int)FK_DOORMODE.FK_ALLEGALCLOSE => "Illegal Close",
+                (int)FK_DOORMODE.FK_COVEROPEN => "Cover Open",
+                (int)FK_DOORMODE.FK_COVERCLOSE => "Cover Close",
+                (int)FK_DOORMODE.FK_OPENDOOR => "Open door",
+                (int)FK_DOORMODE.FK_OPENDOOR_FORCE => "Open Door as Threat",
+                (int)FK_DOORMODE.FK_FIREOPEN => "Fire Open",
                 _ => ""
             });
         }
