@@ -22,8 +22,8 @@ internal class Program
 
         builder.Services.AddMemoryCache();
 
-        builder.Services.AddScoped<TALRANIA.Services.UserMachineCompatibilityService>();
-        builder.Services.AddScoped<TALRANIA.Services.UserService>();
+        builder.Services.AddScoped<UserMachineCompatibilityService>();
+        builder.Services.AddScoped<UserService>();
 
 
         if (builder.Environment.IsDevelopment())
@@ -39,7 +39,7 @@ internal class Program
         builder.Services.AddSwaggerGen(c =>
         {
             c.SwaggerDoc("v1", new Microsoft.OpenApi.Models.OpenApiInfo { Title = "Dorrilix API", Version = "v1" });
-            c.OperationFilter<TALRANIA.Utils.CustomHeaderSwaggerAttribute>();
+            c.OperationFilter<CustomHeaderSwaggerAttribute>();
         });
 
         builder.Services.AddDistributedMemoryCache();
@@ -98,8 +98,7 @@ internal class Program
                     }
                     finally
                     {
-                        Connection CONN = new();
-                        CONN.CloseNet(res);
+                        new Connection().CloseNet(res);
                     }
                 }
                 else if (res == -2)

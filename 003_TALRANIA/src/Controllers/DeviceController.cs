@@ -59,8 +59,7 @@ public class DeviceController : ControllerBase
     [HttpPost("verify")]
     public IActionResult GetDeviceInfo()
     {
-        var ctx = HttpContext;
-        var comIdx = (ctx.Items["comIdx"] as int?) ?? 0;
+        var comIdx = (HttpContext.Items["comIdx"] as int?) ?? 0;
 
         string serial_number = "";
         string backup_number = "";
@@ -89,9 +88,8 @@ public class DeviceController : ControllerBase
     [HttpGet("attendance-logs")]
     public IActionResult GetLogs([FromQuery] GetAttendanceLogsRequest req)
     {
-        var ctx = HttpContext;
-        var comIdx = (ctx.Items["comIdx"] as int?) ?? 0;
-        var address = (ctx.Items["address"] as string) ?? "";
+        var comIdx = (HttpContext.Items["comIdx"] as int?) ?? 0;
+        var address = (HttpContext.Items["address"] as string) ?? "";
         var supportStringId = compatibilityService.IsStringIdSupported(comIdx, address);
 
         var response = new List<GetAttendanceLogsResponse>();
@@ -136,11 +134,11 @@ public class DeviceController : ControllerBase
         return Ok(GeneralResponse.Ok(response));
     }
 
-    private long FuncGetProductData(int adaptorIdx, long anIndex, ref string astrItem)
+    private long FuncGetProductData(int adaptorIdx, int anIndex, ref string astrItem)
     {
         long vlResultCode;
         var vstrReadData = new string(' ', 256);
-        vlResultCode = FKAttendDLL.FK_GetProductData(adaptorIdx, (int)anIndex, ref vstrReadData);
+        vlResultCode = FKAttendDLL.FK_GetProductData(adaptorIdx, anIndex, ref vstrReadData);
         if (vlResultCode != (int)FKAttendanceCommandReturn.RUN_SUCCESS)
         {
             return vlResultCode;
@@ -224,8 +222,8 @@ public class DeviceController : ControllerBase
 
     // ------------------------------------------------------------
     // IMPORT ENROLL FROM FILE (USB)
-    //  - Step 2: FK_USBReadAllEnrollDataFromFile
-    //  - Step 3: loop FK_USBGetOneEnrollData_StringID / FK_USBGetOneEnrollData
+    //  - FK_USBReadAllEnrollDataFromFile
+    //  - loop FK_USBGetOneEnrollData_StringID / FK_USBGetOneEnrollData
     // ------------------------------------------------------------
     [HttpPost("import-enroll-from-file")]
     public IActionResult ImportEnrollFromFile([FromBody] ImportEnrollFromFileRequest req)
@@ -292,7 +290,7 @@ public class DeviceController : ControllerBase
             int Privilege = 0;
             int CurPassword = 0;
 
-            // Step 3: pilih mode StringID / Numeric
+            // Pilih mode StringID / Numeric
             Console.WriteLine("[ImportEnroll] Call FK_GetUSBEnrollDataIsSupportStringID");
             int supportStringId = FKAttendDLL.FK_GetUSBEnrollDataIsSupportStringID(FKAttendDLL.nCommHandleIndex);
             Console.WriteLine($"[ImportEnroll] supportStringId = {supportStringId}");
@@ -326,7 +324,7 @@ public class DeviceController : ControllerBase
                     {
                         Console.WriteLine($"[ImportEnroll] FK_USBGetOneEnrollData_StringID result code = {vResultCode}");
 
-                        if (vResultCode == -7) // DataArray End
+                        if (vResultCode == (int)FKAttendanceCommandReturn.DATAARRAY_END)
                         {
                             Console.WriteLine("[ImportEnroll] DataArray END (String ID). Stop loop.");
                             vResultCode = (int)FKAttendanceCommandReturn.RUN_SUCCESS;
@@ -391,7 +389,7 @@ public class DeviceController : ControllerBase
                     {
                         Console.WriteLine($"[ImportEnroll] FK_USBGetOneEnrollData result code = {vResultCode}");
 
-                        if (vResultCode == -7) // DataArray End
+                        if (vResultCode == (int)FKAttendanceCommandReturn.DATAARRAY_END)
                         {
                             Console.WriteLine("[ImportEnroll] DataArray END (Numeric ID). Stop loop.");
                             vResultCode = (int)FKAttendanceCommandReturn.RUN_SUCCESS;
@@ -468,8 +466,7 @@ public class DeviceController : ControllerBase
     [HttpPost("set-datetime")]
     public IActionResult SetDatetime([FromBody] SetDeviceTimeRequest req)
     {
-        var ctx = HttpContext;
-        var comIdx = (ctx.Items["comIdx"] as int?) ?? 0;
+        var comIdx = (HttpContext.Items["comIdx"] as int?) ?? 0;
 
         FKAttendDLL.FK_EnableDevice(comIdx, 0);
         int vnResultCode = FKAttendDLL.FK_SetDeviceTime(comIdx, req.DateTime);

@@ -122,42 +122,41 @@ namespace TALRANIA.Controllers
         [HttpGet("/all-usb")]
         public IActionResult GetAllUsb([FromServices] IConfiguration configuration)
         {
-            HttpContext ctx = this.HttpContext;
-            int adaptorIdx = (ctx.Items["comIdx"] as int?) ?? 0;
+            int adaptorIdx = GetAdaptorIndex();
             List<UserWithBackups> users = new List<UserWithBackups>();
             int returnCode = FKAttendDLL.FK_USBReadAllEnrollDataFromFile(adaptorIdx, configuration["UsbFilePath"] ?? @"C:\Users\ExampleUser\Downloads\plu001.dat");
-            if (returnCode != 1)
+            if (returnCode != FKAttendDLL.RUN_SUCCESS)
             {
                 return NotFound();
             }
 
             int currentBackupNumber = -1;
             int privilege = 0;
-            int fingerBufferLength = 0;
-            int fingerData = 0;
-            List<User> _user = new List<User>();
+            int password = 0;
+            int enableFlag = 0;
+            List<User> records = new List<User>();
             while (true)
             {
                 string enrollNumber = new String(' ', 32);
                 string name = new String(' ', 256);
                 byte[] tmpBackupData = new byte[FP_DATA_SIZE];
-                returnCode = FKAttendDLL.FK_USBGetOneEnrollData_StringID(adaptorIdx, ref enrollNumber, ref currentBackupNumber, ref privilege, tmpBackupData, ref fingerBufferLength, ref fingerData, ref name);
-                if (returnCode != 1)
+                returnCode = FKAttendDLL.FK_USBGetOneEnrollData_StringID(adaptorIdx, ref enrollNumber, ref currentBackupNumber, ref privilege, tmpBackupData, ref password, ref enableFlag, ref name);
+                if (returnCode != FKAttendDLL.RUN_SUCCESS)
                 {
-                    if (returnCode == -7) break;
+                    if (returnCode == FKAttendDLL.RUN_END) break;
                     return Problem($"Failed to get next user. (code: {returnCode})");
                 }
 
                 string user_privilege = privilege switch
                 {
-                    0 => "Pengguna",
-                    1 => "Manager",
-                    2 => "Operator",
-                    4 => "Supervisor",
+                    (int)UserPrivilegeType.USER_DEFAULT => "Pengguna",
+                    (int)UserPrivilegeType.USER_MANAGER => "Manager",
+                    (int)UserPrivilegeType.USER_OPX => "Operator",
+                    (int)UserPrivilegeType.USER_SUPERVISOR => "Supervisor",
                     _ => throw new NotImplementedException()
                 };
 
-                _user.Add(new User
+                records.Add(new User
                 {
                     Id = enrollNumber,
                     Name = name,
@@ -169,7 +168,7 @@ namespace TALRANIA.Controllers
             }
 
             var existingUsers = new Dictionary<string, bool>();
-            foreach (var u in _user)
+            foreach (var u in records)
             {
                 if (existingUsers.TryGetValue(u.Id ?? "", out var _))
                 {
@@ -177,7 +176,7 @@ namespace TALRANIA.Controllers
                 }
 
                 List<int> backupNumbers = new List<int>();
-                foreach (User v in _user)
+                foreach (User v in records)
                 {
                     if (v.Id == u.Id)
                     {
@@ -187,7 +186,7 @@ namespace TALRANIA.Controllers
 
                 UserWithBackups uwb = new UserWithBackups
                 {
-                    Id = u.Id?.ToString() ?? "",
+                    Id = u.Id ?? "",
                     Name = u.Name,
                     PrivilegeId = u.PrivilegeId,
                     PrivilegeName = u.PrivilegeName,
@@ -336,36 +335,29 @@ namespace TALRANIA.Controllers
         [HttpPut("update/password")]
         public IActionResult UpdatePasswordData([FromBody] UpdateUserPasswordRequest req)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
             // Preserve admin/manager privilege from existing enroll record
-            var privilege = GetPrivilegeOrZero(RCodeIdx, addr, req.Pin);
+            var privilege = GetPrivilegeOrZero(adaptorIdx, addr, req.Pin);
             var tmpBackupData = CardPwdReference.getPWD(req.Data);
 
-            var returnCode = compatibilityService.PutEnrollData(RCodeIdx, useStringId, req.Pin, 10, privilege, tmpBackupData, 0);
-            switch (returnCode)
-            {
-                case (int)ReturnValue.RUN_FAIL:
-                    break;
-                case (int)ReturnValue.RUN_SUCCESS:
-                    break;
-            }
+            var returnCode = compatibilityService.PutEnrollData(adaptorIdx, useStringId, req.Pin, 10, privilege, tmpBackupData, 0);
             if (returnCode != (int)ReturnValue.RUN_SUCCESS)
             {
                 return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
             }
 
             userService.DeleteUserCache(addr);
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(null));
         }
 
         [HttpPut("update/fingerprint")]
         public IActionResult UpdateFingerprintData([FromBody] UpdateUserFingerprintRequest req)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
-            var privilege = GetPrivilegeOrZero(RCodeIdx, addr, req.Pin);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
+            var privilege = GetPrivilegeOrZero(adaptorIdx, addr, req.Pin);
             var length = req.Data.Length;
             if (length > 10)
             {
@@ -374,14 +366,7 @@ namespace TALRANIA.Controllers
 
             for (int i = 0; i < length; i++)
             {
-                var returnCode = compatibilityService.PutEnrollData(RCodeIdx, useStringId, req.Pin, i, privilege, Convert.FromBase64String(req.Data[i]), 0);
-                switch (returnCode)
-                {
-                    case (int)ReturnValue.RUN_FAIL:
-                        break;
-                    case (int)ReturnValue.RUN_SUCCESS:
-                        break;
-                }
+                var returnCode = compatibilityService.PutEnrollData(adaptorIdx, useStringId, req.Pin, i, privilege, Convert.FromBase64String(req.Data[i]), 0);
                 if (returnCode != (int)ReturnValue.RUN_SUCCESS)
                 {
                     return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
@@ -389,7 +374,7 @@ namespace TALRANIA.Controllers
             }
 
             userService.DeleteUserCache(addr);
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(null));
         }
 
@@ -401,8 +386,8 @@ namespace TALRANIA.Controllers
                 return Ok(GeneralResponse.Ok(null));
             }
 
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
             var rawData = Convert.FromBase64String(req.Data);
 
             // Determine split point: the ENRLFACE header in the request holds the
@@ -423,7 +408,7 @@ namespace TALRANIA.Controllers
 
             if (rawData.Length < splitSize)
             {
-                CloseNet(RCodeIdx);
+                CloseNet(adaptorIdx);
                 return Problem(
                     $"Format data tidak valid: {rawData.Length} bytes, perlu minimal {splitSize} bytes.");
             }
@@ -431,28 +416,28 @@ namespace TALRANIA.Controllers
             var facialBytes = rawData.Take(splitSize).ToArray();
             var photoBytes = rawData.Skip(splitSize).ToArray();
 
-            var privilege = GetPrivilegeOrZero(RCodeIdx, addr, req.Pin);
+            var privilege = GetPrivilegeOrZero(adaptorIdx, addr, req.Pin);
 
             // 1. Write biometric template
-            var templateResult = compatibilityService.PutEnrollData(RCodeIdx, useStringId, req.Pin, 12, privilege, facialBytes, 0);
+            var templateResult = compatibilityService.PutEnrollData(adaptorIdx, useStringId, req.Pin, 12, privilege, facialBytes, 0);
             _logger.LogInformation("[UpdateFaceData] PutEnrollData {Size} bytes result={Code} ({Msg})", facialBytes.Length, templateResult, FKAttendDLL.ReturnResultPrint(templateResult));
             if (templateResult != (int)ReturnValue.RUN_SUCCESS)
             {
                 _logger.LogWarning("[UpdateFaceData] GAGAL pin={Pin}, code={Code}",
                     req.Pin, templateResult);
-                CloseNet(RCodeIdx);
+                CloseNet(adaptorIdx);
                 return Problem(
                     $"Gagal menulis data face ke device (code {templateResult}: {FKAttendDLL.ReturnResultPrint(templateResult)}).");
             }
 
-            FKAttendDLL.FK_SaveEnrollData(RCodeIdx);
+            FKAttendDLL.FK_SaveEnrollData(adaptorIdx);
 
             // 2. Write photo (result is ignored)
             if (photoBytes.Length > 0)
-                compatibilityService.SetEnrollPhoto(RCodeIdx, useStringId, req.Pin, photoBytes, photoBytes.Length);
+                compatibilityService.SetEnrollPhoto(adaptorIdx, useStringId, req.Pin, photoBytes, photoBytes.Length);
 
             userService.DeleteUserCache(addr);
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(null));
         }
 
@@ -464,26 +449,26 @@ namespace TALRANIA.Controllers
                 return Ok(GeneralResponse.Ok(null));
             }
 
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
-            var privilege = GetPrivilegeOrZero(RCodeIdx, addr, req.Pin);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
+            var privilege = GetPrivilegeOrZero(adaptorIdx, addr, req.Pin);
             var tmpBackupData = CardPwdReference.getCard(req.Data);
 
-            var returnCode = compatibilityService.PutEnrollData(RCodeIdx, useStringId, req.Pin, 11, privilege, tmpBackupData, 0);
+            var returnCode = compatibilityService.PutEnrollData(adaptorIdx, useStringId, req.Pin, 11, privilege, tmpBackupData, 0);
             if (returnCode != (int)ReturnValue.RUN_SUCCESS)
             {
                 return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
             }
 
             userService.DeleteUserCache(addr);
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(null));
         }
 
         [HttpPut("update/vein")]
         public IActionResult UpdateVeinData([FromBody] UpdateUserVeinRequest req)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
+            var (adaptorIdx, addr) = GetSessionContext();
 
             _logger.LogInformation("[UpdateVeinData] START pin={Pin}, addr={Addr}, slots={SlotCount}",
                 req.Pin, addr, req.Data?.Length ?? 0);
@@ -494,8 +479,8 @@ namespace TALRANIA.Controllers
                 return Ok(GeneralResponse.Ok(null));
             }
 
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
-            var privilege = GetPrivilegeOrZero(RCodeIdx, addr, req.Pin);
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
+            var privilege = GetPrivilegeOrZero(adaptorIdx, addr, req.Pin);
 
             _logger.LogInformation("[UpdateVeinData] pin={Pin}, useStringId={UseStringId}, privilege={Privilege}",
                 req.Pin, useStringId, privilege);
@@ -518,14 +503,14 @@ namespace TALRANIA.Controllers
                 catch (FormatException fe)
                 {
                     _logger.LogWarning("[UpdateVeinData] slot index={Index} GAGAL decode base64: {Msg}", i, fe.Message);
-                    CloseNet(RCodeIdx);
+                    CloseNet(adaptorIdx);
                     return Problem($"Data vein slot {i} bukan base64 valid: {fe.Message}");
                 }
 
                 var slot = 13 + i;
                 _logger.LogInformation("[UpdateVeinData] slot={Slot} PutEnrollData {Size} bytes...", slot, veinBytes.Length);
 
-                var returnCode = compatibilityService.PutEnrollData(RCodeIdx, useStringId, req.Pin,
+                var returnCode = compatibilityService.PutEnrollData(adaptorIdx, useStringId, req.Pin,
                     slot, privilege, veinBytes, 0);
 
                 _logger.LogInformation("[UpdateVeinData] slot={Slot} PutEnrollData result={Code} ({Msg})",
@@ -535,7 +520,7 @@ namespace TALRANIA.Controllers
                 {
                     _logger.LogWarning("[UpdateVeinData] GAGAL pin={Pin}, slot={Slot}, code={Code}",
                         req.Pin, slot, returnCode);
-                    CloseNet(RCodeIdx);
+                    CloseNet(adaptorIdx);
                     return Problem(FKAttendDLL.ReturnResultPrint(returnCode));
                 }
 
@@ -543,26 +528,26 @@ namespace TALRANIA.Controllers
             }
 
             _logger.LogInformation("[UpdateVeinData] PutEnrollData selesai, {Count} slot berhasil. Memanggil FK_SaveEnrollData...", successCount);
-            var saveCode = FKAttendDLL.FK_SaveEnrollData(RCodeIdx);
+            var saveCode = FKAttendDLL.FK_SaveEnrollData(adaptorIdx);
             _logger.LogInformation("[UpdateVeinData] FK_SaveEnrollData result={Code} ({Msg})", saveCode, FKAttendDLL.ReturnResultPrint(saveCode));
             if (saveCode != (int)ReturnValue.RUN_SUCCESS)
             {
                 _logger.LogWarning("[UpdateVeinData] FK_SaveEnrollData GAGAL pin={Pin}, code={Code}", req.Pin, saveCode);
-                CloseNet(RCodeIdx);
+                CloseNet(adaptorIdx);
                 return Problem(FKAttendDLL.ReturnResultPrint(saveCode));
             }
 
             _logger.LogInformation("[UpdateVeinData] SELESAI pin={Pin}, {Count} slot tersimpan", req.Pin, successCount);
             userService.DeleteUserCache(addr);
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(null));
         }
 
         [HttpGet("{pin}/fingerprint")]
         public IActionResult GetEnrollData(string pin)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
             var backupLength = 0;
             var backupNumber = 0;
             var backups = new object[10];
@@ -570,7 +555,7 @@ namespace TALRANIA.Controllers
             {
                 var backupData = new byte[FP_DATA_SIZE];
                 Array.Clear(backupData, 0, backupData.Length);
-                var returnCode = compatibilityService.GetEnrollData(RCodeIdx, useStringId, pin, i, ref backupNumber, backupData, ref backupLength);
+                var returnCode = compatibilityService.GetEnrollData(adaptorIdx, useStringId, pin, i, ref backupNumber, backupData, ref backupLength);
                 switch (returnCode)
                 {
                     case (int)ReturnValue.RUN_FAIL:
@@ -581,21 +566,21 @@ namespace TALRANIA.Controllers
                 }
             }
 
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(backups));
         }
 
         [HttpGet("{pin}/face")]
         public IActionResult GetFaceData(string pin)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
             var backupLength = 0;
             var backupNumber = 0;
             object data = new { };
 
             var buffer = new byte[100000];
-            var returnCode = compatibilityService.GetEnrollData(RCodeIdx, useStringId, pin, 12, ref backupNumber, buffer, ref backupLength);
+            var returnCode = compatibilityService.GetEnrollData(adaptorIdx, useStringId, pin, 12, ref backupNumber, buffer, ref backupLength);
 
             // If the device returned an ENRLFACE header, use its declared size so we can
             // split the biometric template from any appended photo data.
@@ -614,7 +599,7 @@ namespace TALRANIA.Controllers
             // Also query the device photo file
             var photoBuffer = Array.Empty<byte>();
             int photoSize = 0;
-            var photoResult = compatibilityService.GetEnrollPhoto(RCodeIdx, useStringId, pin, ref photoBuffer, ref photoSize);
+            var photoResult = compatibilityService.GetEnrollPhoto(adaptorIdx, useStringId, pin, ref photoBuffer, ref photoSize);
 
             if (returnCode != (int)ReturnValue.RUN_SUCCESS && photoSize == 0)
             {
@@ -632,22 +617,22 @@ namespace TALRANIA.Controllers
                 data = new { data = combined, backupNumber };
             }
 
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(data));
         }
 
         [HttpGet("{pin}/password")]
         public IActionResult GetPasswordData(string pin)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
             var backupLength = 0;
             var backupNumber = 0;
             object data = new { };
 
             var backupData = new byte[PWD_DATA_SIZE];
             Array.Clear(backupData, 0, backupData.Length);
-            var returnCode = compatibilityService.GetEnrollData(RCodeIdx, useStringId, pin, 10, ref backupNumber, backupData, ref backupLength);
+            var returnCode = compatibilityService.GetEnrollData(adaptorIdx, useStringId, pin, 10, ref backupNumber, backupData, ref backupLength);
             switch (returnCode)
             {
                 case (int)ReturnValue.RUN_FAIL:
@@ -657,19 +642,19 @@ namespace TALRANIA.Controllers
                     break;
             }
 
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(data));
         }
 
         [HttpGet("{pin}/palm")]
         public IActionResult GetPalmData(string pin)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
 
             // Diagnostic: query device status 204
             int palmStatus = 0;
-            int statusRes = FKAttendDLL.FK_GetDeviceStatus(RCodeIdx, 204, ref palmStatus);
+            int statusRes = FKAttendDLL.FK_GetDeviceStatus(adaptorIdx, 204, ref palmStatus);
             _logger.LogInformation("[GetPalmData] FK_GetDeviceStatus(204) result={Code}, value={Value}", statusRes, palmStatus);
 
             var palmSlots = new[] { 13, 14, 15, 16 };
@@ -680,28 +665,28 @@ namespace TALRANIA.Controllers
                 var backupNumber = 0;
                 var backupData = new byte[PALMVEIN_DATA_SIZE];
                 Array.Clear(backupData, 0, backupData.Length);
-                var returnCode = compatibilityService.GetEnrollData(RCodeIdx, useStringId, pin, palmSlots[i], ref backupNumber, backupData, ref backupLength);
+                var returnCode = compatibilityService.GetEnrollData(adaptorIdx, useStringId, pin, palmSlots[i], ref backupNumber, backupData, ref backupLength);
                 _logger.LogInformation("[GetPalmData] slot={Slot} result={Code} ({Msg})", palmSlots[i], returnCode, FKAttendDLL.ReturnResultPrint(returnCode));
                 if (returnCode == (int)ReturnValue.RUN_SUCCESS)
                     backups[i] = new { data = backupData, backupNumber };
             }
 
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(backups));
         }
 
         [HttpGet("{pin}/card")]
         public IActionResult GetCardData(string pin)
         {
-            var (RCodeIdx, addr) = GetSessionContext();
-            var useStringId = IsStringIdSupported(RCodeIdx, addr);
+            var (adaptorIdx, addr) = GetSessionContext();
+            var useStringId = IsStringIdSupported(adaptorIdx, addr);
             var backupLength = 0;
             var backupNumber = 0;
             object data = new { };
 
             var backupData = new byte[PWD_DATA_SIZE];
             Array.Clear(backupData, 0, backupData.Length);
-            var returnCode = compatibilityService.GetEnrollData(RCodeIdx, useStringId, pin, 11, ref backupNumber, backupData, ref backupLength);
+            var returnCode = compatibilityService.GetEnrollData(adaptorIdx, useStringId, pin, 11, ref backupNumber, backupData, ref backupLength);
             switch (returnCode)
             {
                 case (int)ReturnValue.RUN_FAIL:
@@ -711,7 +696,7 @@ namespace TALRANIA.Controllers
                     break;
             }
 
-            CloseNet(RCodeIdx);
+            CloseNet(adaptorIdx);
             return Ok(GeneralResponse.Ok(data));
         }
     }

@@ -13,9 +13,9 @@ public class NetAddress
     public string Address { get; set; } = string.Empty;
     public string Password { get; set; } = string.Empty;
 
-    public NetAddress(string Addres = "", string Password="")
+    public NetAddress(string address = "", string Password="")
     {
-        this.Address = Addres;
+        this.Address = address;
         this.Password = Password;
     }
 

@@ -55,8 +55,7 @@ public class UserMachineCompatibilityService
         {
             // The string ID call fills the passed string in place, so it is pre-sized to 32
             // characters to give it room.
-            int len = 32;
-            enrollId = new string(' ', len);
+            enrollId = new string(' ', 32);
             return FKAttendDLL.FK_GetAllUserID_StringID(adaptorIdx, ref enrollId, ref backupNumber, ref privilege, ref enableFlag);
         }
         else
@@ -65,7 +64,7 @@ public class UserMachineCompatibilityService
             var result = FKAttendDLL.FK_GetAllUserID(adaptorIdx, ref id, ref backupNumber, ref privilege, ref enableFlag);
             // enrollId is only overwritten on success; on any other code it keeps its previous
             // value.
-            if (result == 1)
+            if (result == FKAttendDLL.RUN_SUCCESS)
             {
                 enrollId = id.ToString();
             }
@@ -296,7 +295,7 @@ public class UserMachineCompatibilityService
         {
             uint id = 0;
             var result = FKAttendDLL.FK_GetGeneralLogData(adaptorIdx, ref id, ref verifyMode, ref inOutMode, ref dateTime);
-            if (result == 1)
+            if (result == FKAttendDLL.RUN_SUCCESS)
             {
                 enrollId = id.ToString();
                 workCode = 0;

@@ -43,7 +43,7 @@ public class UserService
         // come first.
         var resultReadUserId = FKAttendDLL.FK_ReadAllUserID(adaptorIdx);
 
-        if (resultReadUserId != 1)
+        if (resultReadUserId != FKAttendDLL.RUN_SUCCESS)
             throw new Exception("failed to read users");
 
         // Support is taken from its own cache even when the user list is refreshed.
@@ -78,8 +78,7 @@ public class UserService
 
     public List<UserWithBackups>? GetUserCache(string addr)
     {
-        var users = _cache.Get<List<UserWithBackups>>(GetAllUsersCacheKey(addr));
-        return users;
+        return _cache.Get<List<UserWithBackups>>(GetAllUsersCacheKey(addr));
     }
 
     public void RecreateUserCache(string addr, List<UserWithBackups> users)
@@ -157,10 +156,10 @@ public class UserService
                 ref privilege,
                 ref enableFlag);
             
-            if (resultCode != 1)
+            if (resultCode != FKAttendDLL.RUN_SUCCESS)
             {
                 // -7 marks the end of the list; any other failure code aborts the whole read.
-                if (resultCode != -7)
+                if (resultCode != FKAttendDLL.RUN_END)
                 {
                     throw new Exception($"Failed to get next user. (code: {resultCode})");
                 }
@@ -193,13 +192,13 @@ public class UserService
     private static List<UserWithBackups> MergeUsersById(List<User> users)
     {
         var usersWithBackup = new List<UserWithBackups>();
-        var flag = new Dictionary<string, bool>();
+        var mergedIds = new Dictionary<string, bool>();
 
         foreach (var user in users)
         {
             var userId = user.Id ?? string.Empty;
 
-            if (flag.ContainsKey(userId)) continue;
+            if (mergedIds.ContainsKey(userId)) continue;
 
             var backupNumbers = new List<int>();
             foreach (var user2 in users)
@@ -220,7 +219,7 @@ public class UserService
             };
 
             usersWithBackup.Add(userWithBackup);
-            flag[userId] = true;
+            mergedIds[userId] = true;
         }
 
         return usersWithBackup;
@@ -231,10 +230,10 @@ public class UserService
     /// </summary>
     private static string GetPrivilegeName(int privilege) => privilege switch
     {
-        0 => "Pengguna",
-        1 => "Manager",
-        2 => "Operator",
-        4 => "Supervisor",
+        (int)UserPrivilegeType.USER_DEFAULT => "Pengguna",
+        (int)UserPrivilegeType.USER_MANAGER => "Manager",
+        (int)UserPrivilegeType.USER_OPX => "Operator",
+        (int)UserPrivilegeType.USER_SUPERVISOR => "Supervisor",
         _ => throw new ArgumentOutOfRangeException(nameof(privilege)),
     };
 

@@ -7,10 +7,10 @@ public class GeneralUtils
     {
         return privilege switch
         {
-            0 => "Pengguna",
-            1 => "Manager",
-            2 => "Operator",
-            4 => "Supervisor",
+            (int)UserPrivilegeType.USER_DEFAULT => "Pengguna",
+            (int)UserPrivilegeType.USER_MANAGER => "Manager",
+            (int)UserPrivilegeType.USER_OPX => "Operator",
+            (int)UserPrivilegeType.USER_SUPERVISOR => "Supervisor",
             _ => privilege.ToString(),
         };
     }
@@ -35,18 +35,18 @@ public class GeneralUtils
     public static string GetIOmodeToString(int anInOutMode)
     {
         string strMode = "";
-        int InOut = 0;
-        int Mode = 0;
-        int Reserved = 0;
+        int ioMode = 0;
+        int doorMode = 0;
+        int inOutMode = 0;
 
-        global::FKAttendDLL.GetIoModeAndDoorMode(anInOutMode, ref InOut, ref Mode, ref Reserved);
-        if (InOut != 0)
-            strMode = "( " + InOut.ToString() + " )";
+        FKAttendDLL.GetIoModeAndDoorMode(anInOutMode, ref ioMode, ref doorMode, ref inOutMode);
+        if (ioMode != 0)
+            strMode = "( " + ioMode.ToString() + " )";
 
         string s = "";
-        if (Mode != 0)
+        if (doorMode != 0)
         {
-            switch (Mode)
+            switch (doorMode)
             {
                 case (int)FK_DOORMODE.FK_CLOSEDOOR:
                     s += "Close Door";
@@ -93,9 +93,9 @@ public class GeneralUtils
         }
 
         string InOutStr = "";
-        if (Reserved != 0)
+        if (inOutMode != 0)
         {
-            if (Reserved == 1)
+            if (inOutMode == 1)
                 InOutStr = "In";
             else
                 InOutStr = "Out";
